@@ -100,7 +100,10 @@ namespace AiCodingAgent
 				}
 			});
 
-			return await root_command.Parse (args).InvokeAsync ();
+			// A value returned from Main replaces Environment.ExitCode, so the action's status is kept
+			// unless System.CommandLine reports a parse error or an unhandled exception itself.
+			var exit_code = await root_command.Parse (args).InvokeAsync ();
+			return exit_code != 0 ? exit_code : Environment.ExitCode;
 		}
 	}
 }
