@@ -7,15 +7,15 @@ namespace AiCodingAgent;
 public sealed class GeminiAgent : ICodingAgent
 {
 	private readonly string _working_directory;
-	private readonly string? _gemini_cli;
-	private readonly string? []? _add_dirs;
+	private readonly string _gemini_cli;
+	private readonly string[]? _add_dirs;
 	private readonly StringBuilder _current_text;
 
 	private bool _success;
 	private double _total_cost_usd;
 	private double _last_reported_cost;
 
-	public GeminiAgent(string working_directory, string? cli_path = default, string? []? add_dirs = default)
+	public GeminiAgent(string working_directory, string? cli_path = null, string[]? add_dirs = null)
 	{
 		_working_directory = working_directory;
 		_add_dirs = add_dirs;
@@ -31,7 +31,7 @@ public sealed class GeminiAgent : ICodingAgent
 		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
 		// Checked in order; the first existing file wins.
-		string []? candidates = [Path.Combine(home, ".local", "bin", "gemini"), "/usr/local/bin/gemini", "/opt/homebrew/bin/gemini"];
+		string[] candidates = [Path.Combine(home, ".local", "bin", "gemini"), "/usr/local/bin/gemini", "/opt/homebrew/bin/gemini"];
 
 		foreach (var candidate in candidates)
 		{
@@ -67,7 +67,7 @@ public sealed class GeminiAgent : ICodingAgent
 		// session total keeps growing.
 		_last_reported_cost = 0;
 
-		var command = Cli.Wrap(_gemini_cli!)
+		var command = Cli.Wrap(_gemini_cli)
 			.WithArguments(arguments)
 			.WithWorkingDirectory(_working_directory)
 			.WithValidation(CommandResultValidation.None)
