@@ -90,7 +90,7 @@ namespace AiCodingAgent
 		public async Task<bool> PromptAsync (string prompt, CancellationToken cancellation_token = default)
 		{
 			// _model is never null here: the constructor either gets an override or throws.
-			var arguments = new List<string> (4) { "-p", prompt, "--model", _model! };
+			var arguments = new List<string> { "-p", prompt, "--model", _model! };
 
 			foreach (var tool in _allowed_tools) {
 				arguments.Add ("--allowedTools");

@@ -65,7 +65,7 @@ namespace AiCodingAgent
 		{
 			// --allow-all-tools is always passed; directory access beyond the working directory
 			// only comes from --allow-all-paths.
-			var arguments = new List<string> (5) { "-p", prompt, "--output-format", "json", "--allow-all-tools" };
+			var arguments = new List<string> { "-p", prompt, "--output-format", "json", "--allow-all-tools" };
 
 			if (_allow_all_paths) {
 				arguments.Add ("--allow-all-paths");

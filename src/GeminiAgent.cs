@@ -45,7 +45,7 @@ public sealed class GeminiAgent : ICodingAgent
 
 	public async Task<bool> PromptAsync(string prompt, CancellationToken cancellation_token = default)
 	{
-		var arguments = new List<string>(4)
+		var arguments = new List<string>
 		{
 			prompt,
 			"--output-format",
@@ -241,7 +241,7 @@ public sealed class GeminiAgent : ICodingAgent
 			// The reported cost is cumulative within one prompt, so only the increase since the
 			// last report is added to the session total. Example: reports 0.02 then 0.05 add 0.02
 			// then 0.03.
-			_total_cost_usd += (cost - _last_reported_cost);
+			_total_cost_usd += cost - _last_reported_cost;
 			_last_reported_cost = cost;
 
 			Console.WriteLine();
