@@ -78,9 +78,9 @@ namespace AiCodingAgent
 
 		private static void WriteWarning (string message)
 		{
-			System.Console.ForegroundColor = ConsoleColor.Yellow;
-			System.Console.Error.WriteLine (message);
-			System.Console.ResetColor ();
+			Console.ForegroundColor = ConsoleColor.Yellow;
+			Console.Error.WriteLine (message);
+			Console.ResetColor ();
 		}
 
 		/// <summary>

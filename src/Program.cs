@@ -37,7 +37,7 @@ namespace AiCodingAgent
 			// treats as none.
 			var add_dir_option = new Option<string []> ("--add-dir") {
 				Description = "Additional directories to make accessible to the agent. Can be specified multiple times.",
-				Arity = System.CommandLine.ArgumentArity.ZeroOrMore,
+				Arity = ArgumentArity.ZeroOrMore,
 			};
 
 			var allow_all_paths_option = new Option<bool> ("--allow-all-paths") {
