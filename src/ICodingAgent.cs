@@ -8,6 +8,6 @@ public interface ICodingAgent : IDisposable
 	/// <summary>
 	/// Accumulates across every prompt sent to this agent.
 	/// </summary>
-	public double TotalCostUsd { get; }
+	double TotalCostUsd { get; }
 	Task<bool> PromptAsync(string prompt, CancellationToken cancellation_token = default);
 }
